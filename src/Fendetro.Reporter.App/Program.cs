@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Fendetro.Reporter.App.Clients;
 using Fendetro.Reporter.App.Helpers;
 using Microsoft.AspNetCore.Components.WebAssembly.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 using MudBlazor.Services;
 
 namespace Fendetro.Reporter.App
@@ -17,7 +18,7 @@ namespace Fendetro.Reporter.App
 
             // In WebAssembly a scoped service lives for the whole app session. Relative request
             // paths resolve against this base address.
-            builder.Services.AddScoped(sp => new HttpClient { BaseAddress = new Uri("https://lms-tenant.example") });
+            builder.Services.AddScoped(sp => new HttpClient { BaseAddress = new Uri(builder.Configuration["LmsBaseAddress"]) });
             builder.Services.AddScoped<DoceboClient>();
             builder.Services.AddScoped<DataClient>();
             builder.Services.AddScoped<DoceboQueryExtractor>();

@@ -100,6 +100,7 @@ namespace Fendetro.Reporter.App.Pages
 
             await PlotActiveLearningPlans();
             await PlotExpiringLearningPlans();
+            await InitializeLearningPlanDetailsAsync();
         }
 
         private IJSObjectReference module;

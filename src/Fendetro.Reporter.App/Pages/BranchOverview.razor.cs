@@ -37,6 +37,10 @@ namespace Fendetro.Reporter.App.Pages
         private int selectedValue1 = 0;
         private List<LearningPlanDetailModel> allUsersLearningPlan = new List<LearningPlanDetailModel>();
         private string _selectedCampus = "Campus";
+        private List<LearningPlanAggregateModel> allLearningPlanAggregateModels = new List<LearningPlanAggregateModel>();
+        private List<LearningPlanAggregateModel> pagedLearningPlanAggregateModels = new List<LearningPlanAggregateModel>();
+        private const int PageSize = 10;
+        private int pageCount;
 
         
         /// <summary>
@@ -101,7 +105,7 @@ namespace Fendetro.Reporter.App.Pages
             }
             else
             {
-                return "-" + allBranches.Find(r => r.ID == selectedValue1).Code + "-";
+                return "-" + branches.Find(r => r.id == selectedValue1).code + "-";
             }
         }
 
@@ -120,13 +124,42 @@ namespace Fendetro.Reporter.App.Pages
 
 
 
+        /// <summary>
+        /// One aggregate per user: plans in all, completed, and past their due date while not
+        /// completed.
+        /// </summary>
+        private void MakeDetailedList(List<LearningPlanDetailModel> details)
+        {
+            allLearningPlanAggregateModels = details
+                .GroupBy(x => x.Username)
+                .Select(x => new LearningPlanAggregateModel
+                {
+                    FirstName = x.First().FirstName,
+                    LastName = x.First().LastName,
+                    Position = x.First().Position,
+                    Age = x.First().Age,
+                    Organization = x.First().Organization,
+                    LpTotal = x.Count(),
+                    LpTotalCompleted = x.Count(r => r.LearningPlanStatus == "Completed"),
+                    LpTotalDeadline = x.Count(r => r.LearningPlanStatus != "Completed" && r.LearningPlanDueDate < DateTime.Now)
+                })
+                .ToList();
+        }
+
+        private void SetUpPaging()
+        {
+            var filtered = allLearningPlanAggregateModels.Where(FilterFunc).ToList();
+            pageCount = (filtered.Count + PageSize - 1) / PageSize;
+            pagedLearningPlanAggregateModels = filtered.Take(PageSize).ToList();
+        }
+
         private Dictionary<string, string> arguments = new Dictionary<string, string>();
 
         /// <summary>
         /// The detailed list is built from the unfiltered data before branch_id is read. branch_id
         /// must parse as an integer, or int.Parse throws.
         /// </summary>
-        protected async override Task OnInitializedAsync()
+        private async Task InitializeLearningPlanDetailsAsync()
         {
             arguments = DoceboQueryExtractor.extractQueryParameters();
 

@@ -20,7 +20,7 @@ using Color = System.Drawing.Color;
 namespace Fendetro.Reporter.App.Pages
 {
     [Route("/overview/user")]
-    public class UserOverview : ComponentBase, IAsyncDisposable
+    public partial class UserOverview : ComponentBase, IAsyncDisposable
     {
         [Inject]
         private IJSRuntime JS { get; set; }
@@ -217,7 +217,7 @@ namespace Fendetro.Reporter.App.Pages
             {
                 actions.OpenComponent<MudFab>(0);
                 actions.AddAttribute(1, "Style", "margin:0px 12px 0px 12px; padding:0px; top: -55px; background-color: lightgray");
-                actions.AddAttribute(2, "Icon", Icons.Material.Filled.DownloadForOffline);
+                actions.AddAttribute(2, "StartIcon", Icons.Material.Filled.DownloadForOffline);
                 actions.AddAttribute(3, "Size", Size.Large);
                 actions.AddAttribute(4, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ExportCsv));
                 actions.CloseComponent();
@@ -235,7 +235,7 @@ namespace Fendetro.Reporter.App.Pages
                 {
                     actions.OpenComponent<MudFab>(9);
                     actions.AddAttribute(10, "Style", "margin: 0px 12px 0px 0px; padding: 0px; top: -55px; background-color: lightgray");
-                    actions.AddAttribute(11, "Icon", Icons.Material.Filled.PictureAsPdf);
+                    actions.AddAttribute(11, "StartIcon", Icons.Material.Filled.PictureAsPdf);
                     actions.AddAttribute(12, "Size", Size.Large);
                     actions.AddAttribute(13, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ExportPdf));
                     actions.CloseComponent();
@@ -262,7 +262,12 @@ namespace Fendetro.Reporter.App.Pages
                     if (!string.IsNullOrEmpty(_selectedUser.avatar))
                     {
                         header.OpenComponent<MudAvatar>(0);
-                        header.AddAttribute(1, "Image", _selectedUser.avatar);
+                        header.AddAttribute(1, "ChildContent", (RenderFragment)(image =>
+                        {
+                            image.OpenComponent<MudImage>(0);
+                            image.AddAttribute(1, "Src", _selectedUser.avatar);
+                            image.CloseComponent();
+                        }));
                         header.AddAttribute(2, "Size", Size.Large);
                         header.CloseComponent();
                     }
@@ -414,15 +419,15 @@ namespace Fendetro.Reporter.App.Pages
             builder.AddAttribute(2, "ChildContent", (RenderFragment)(text => text.AddContent(0, "Courses By Learning Plan")));
             builder.CloseComponent();
 
-            builder.OpenComponent<MudToolBarSpacer>(3);
+            builder.OpenComponent<MudSpacer>(3);
             builder.CloseComponent();
 
             builder.OpenComponent<MudCheckBox<bool>>(4);
             builder.AddAttribute(5, "Label", "Hide Completed");
-            builder.AddAttribute(6, "Checked", _filterHideCompleted);
+            builder.AddAttribute(6, "Value", _filterHideCompleted);
             // Setting the flag from this callback re-renders the page, which rebuilds Items with
             // the new status filter.
-            builder.AddAttribute(7, "CheckedChanged", EventCallback.Factory.Create<bool>(this, value => _filterHideCompleted = value));
+            builder.AddAttribute(7, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => _filterHideCompleted = value));
             builder.CloseComponent();
         }
 
@@ -511,6 +516,7 @@ namespace Fendetro.Reporter.App.Pages
             await GetSelectedUserProfile(_selectedLearningPlan.Username);
             await GetLearningPlanCoursesForUser(_selectedBranch.code, _selectedLearningPlan.Username, _selectedLearningPlan.LeaningPlanName);
             await PlotLearningPlanCompletion();
+            await InitializeLearningPlanDetailsAsync();
         }
 
         protected override async Task OnAfterRenderAsync(bool firstRender)

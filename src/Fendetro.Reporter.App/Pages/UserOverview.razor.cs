@@ -66,7 +66,7 @@ namespace Fendetro.Reporter.App.Pages
         /// Query parameters are read before the data load, so they are available while awaiting.
         /// Until the call returns, the list stays empty and the page renders with no rows.
         /// </summary>
-        protected async override Task OnInitializedAsync()
+        private async Task InitializeLearningPlanDetailsAsync()
         {
             arguments = DoceboQueryExtractor.extractQueryParameters();
 

@@ -1,0 +1,6 @@
+namespace Fendetro.Reporter.Data.DataModels
+{
+    public class LearningPlanUserDetailModel
+    {
+    }
+}

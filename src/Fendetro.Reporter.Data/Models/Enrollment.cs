@@ -1,0 +1,6 @@
+namespace Fendetro.Reporter.Data.Models
+{
+    public class Enrollment
+    {
+    }
+}

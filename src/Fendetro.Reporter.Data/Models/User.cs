@@ -1,0 +1,10 @@
+namespace Fendetro.Reporter.Data.Models
+{
+    public class User
+    {
+        public string avatar { get; set; }
+        public string first_name { get; set; }
+        public string last_name { get; set; }
+        public string email { get; set; }
+    }
+}
