@@ -224,11 +224,13 @@ namespace Fendetro.Reporter.App.Pages
                 {
                    // The message is shown above the spinner, because the empty or null list keeps
                    // the loading view on screen.
+                   learningPlanCourses = null;
                    errorValue = $"No data found for branch code: {branchCode}";
                 }
             }
             else
             {
+                learningPlanCourses = null;
                 errorValue = "The selected Dealer/Service Center does not contain a branch code";
             }
         }
