@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Bunit;
 using ChartJs.Blazor;
 using ChartJs.Blazor.BarChart;
@@ -37,19 +38,19 @@ namespace Fendetro.Reporter.App.Tests
         private string[] TableNames(IRenderedComponent<BranchOverview> cut) =>
             cut.FindAll("tbody tr").Select(x => x.Children[0].TextContent + "/" + x.Children[1].TextContent).ToArray();
 
-        private void Choose(IRenderedComponent<BranchOverview> cut, Branch branch)
+        private Task Choose(IRenderedComponent<BranchOverview> cut, Branch branch)
         {
             var select = cut.FindComponent<MudSelect<Branch>>();
-            cut.InvokeAsync(() => select.Instance.ValueChanged.InvokeAsync(branch)).Wait();
+            return cut.InvokeAsync(() => select.Instance.ValueChanged.InvokeAsync(branch));
         }
 
         [Fact]
-        public void Opens_with_the_first_leaf_its_counts_charts_and_rows()
+        public async Task Opens_with_the_first_leaf_its_counts_charts_and_rows()
         {
             var cut = RenderLoaded();
 
             Assert.Equal(2, Http.Requests.Count(x => x.Url.Contains("orgchart")));
-            cut.InvokeAsync(() => cut.FindComponent<MudSelect<Branch>>().Instance.OpenMenu()).Wait();
+            await cut.InvokeAsync(() => cut.FindComponent<MudSelect<Branch>>().Instance.OpenMenu());
             var leaves = cut.FindComponents<MudSelectItem<Branch>>().Select(x => x.Instance.Value.title);
             Assert.Equal(new[] { "Autohaus Berg", "Service Center Lind", "Workshop Without Code", "Autohaus Leer" }, leaves);
             Assert.Contains(Http.Requests, x => x.Url == Courses + "'D100'");
@@ -80,23 +81,22 @@ namespace Fendetro.Reporter.App.Tests
         }
 
         [Fact]
-        public void Another_branch_chosen_shows_its_rows()
+        public async Task Another_branch_chosen_shows_its_rows()
         {
             var cut = RenderLoaded();
 
-            Choose(cut, Lind);
+            await Choose(cut, Lind);
 
             Assert.Contains(Http.Requests, x => x.Url == Courses + "'D200'");
             Assert.Equal(new[] { "Dora Tester/Service Basics" }, TableNames(cut));
         }
 
         [Fact]
-        public void Hide_completed_leaves_out_the_completed_plans()
+        public async Task Hide_completed_leaves_out_the_completed_plans()
         {
             var cut = RenderLoaded();
 
-            var checkBox = cut.FindComponent<MudCheckBox<bool>>();
-            cut.InvokeAsync(() => checkBox.Instance.ValueChanged.InvokeAsync(true)).Wait();
+            await HideCompleted(cut);
 
             Assert.Equal(new[] { "Anna Tester/Sales Advanced", "Ben Tester/Master", "Ben Tester/Sales Basics", "Carla Tester/Sales Advanced" }, TableNames(cut));
         }
@@ -123,16 +123,7 @@ namespace Fendetro.Reporter.App.Tests
         [Fact]
         public void Pdf_export_sends_the_screenshot_and_downloads_the_answer()
         {
-            Module.Setup<string>("GenerateScreenshot", _ => true).SetResult("PNG-BASE64");
-            Http.Answer(DataAddress + "pdf", new PdfRequest { PdfContent = "PDF-BASE64" });
-            var cut = RenderLoaded();
-
-            cut.FindAll("button.mud-fab")[1].Click();
-
-            var pdf = ModuleCall(cut, "GeneratePdf");
-            Assert.Equal("PNG-BASE64", (string)JObject.Parse(Http.BodiesOf(DataAddress + "pdf").Single())["ImageContent"]);
-            Assert.Equal($"MyCockpit-Autohaus Berg-{DateTime.Now.ToShortDateString()}.pdf", pdf.Arguments[0]);
-            Assert.Equal("PDF-BASE64", pdf.Arguments[1]);
+            AssertPdfExport(RenderLoaded, $"MyCockpit-Autohaus Berg-{DateTime.Now.ToShortDateString()}.pdf");
         }
 
         [Fact]
@@ -176,15 +167,15 @@ namespace Fendetro.Reporter.App.Tests
         }
 
         [Fact]
-        public void A_branch_without_a_code_or_without_rows_shows_its_message()
+        public async Task A_branch_without_a_code_or_without_rows_shows_its_message()
         {
             var cut = RenderLoaded();
 
-            Choose(cut, NoCode);
+            await Choose(cut, NoCode);
             Assert.Contains("The selected Dealer/Service Center does not contain a branch code", cut.Find("h4").TextContent);
             Assert.Empty(cut.FindAll("tbody tr"));
 
-            Choose(cut, NoRows);
+            await Choose(cut, NoRows);
             Assert.Contains("No data found for branch code: D400", cut.Find("h4").TextContent);
         }
 

@@ -15,6 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using MudBlazor.Services;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Fendetro.Reporter.App.Tests
@@ -69,10 +70,33 @@ namespace Fendetro.Reporter.App.Tests
         /// <summary>
         /// The one call of that script function, once the export that makes it has finished.
         /// </summary>
-        protected JSRuntimeInvocation ModuleCall<TComponent>(IRenderedComponent<TComponent> cut, string identifier) where TComponent : IComponent
+        protected JSRuntimeInvocation ModuleCall(IRenderedComponent<IComponent> cut, string identifier)
         {
             cut.WaitForAssertion(() => Assert.Single(Module.Invocations[identifier]));
             return Module.Invocations[identifier].Single();
+        }
+
+        /// <summary>
+        /// The page's PDF button: the screenshot goes to the data API, its answer to the download.
+        /// </summary>
+        protected void AssertPdfExport(Func<IRenderedComponent<IComponent>> renderLoaded, string fileName)
+        {
+            Module.Setup<string>("GenerateScreenshot", _ => true).SetResult("PNG-BASE64");
+            Http.Answer(DataAddress + "pdf", new PdfRequest { PdfContent = "PDF-BASE64" });
+            var cut = renderLoaded();
+
+            cut.FindAll("button.mud-fab")[1].Click();
+
+            var pdf = ModuleCall(cut, "GeneratePdf");
+            Assert.Equal("PNG-BASE64", (string)JObject.Parse(Http.BodiesOf(DataAddress + "pdf").Single())["ImageContent"]);
+            Assert.Equal(fileName, pdf.Arguments[0]);
+            Assert.Equal("PDF-BASE64", pdf.Arguments[1]);
+        }
+
+        protected Task HideCompleted(IRenderedComponent<IComponent> cut)
+        {
+            var checkBox = cut.FindComponent<MudCheckBox<bool>>();
+            return cut.InvokeAsync(() => checkBox.Instance.ValueChanged.InvokeAsync(true));
         }
 
         protected IEnumerable<string> Alerts => JSInterop.Invocations["alert"].Select(x => (string)x.Arguments[0]);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Bunit;
 using ChartJs.Blazor;
 using ChartJs.Blazor.PieChart;
@@ -50,14 +51,8 @@ namespace Fendetro.Reporter.App.Tests
         private static string[] CourseNames(IRenderedComponent<UserOverview> cut) =>
             cut.FindAll("tbody tr").Select(x => x.Children[0].TextContent).ToArray();
 
-        private void HideCompleted(IRenderedComponent<UserOverview> cut)
-        {
-            var checkBox = cut.FindComponent<MudCheckBox<bool>>();
-            cut.InvokeAsync(() => checkBox.Instance.ValueChanged.InvokeAsync(true)).Wait();
-        }
-
         [Fact]
-        public void Opens_with_breadcrumb_profile_completion_and_courses()
+        public async Task Opens_with_breadcrumb_profile_completion_and_courses()
         {
             var cut = RenderLoaded();
 
@@ -73,16 +68,16 @@ namespace Fendetro.Reporter.App.Tests
             Assert.Equal(new[] { 1, 1, 2 }, (PieDataset<int>)completion.Data.Datasets[0]);
 
             Assert.Equal(new[] { "Handover", "Negotiation", "Financing", "Digital Sales" }, CourseNames(cut));
-            HideCompleted(cut);
+            await HideCompleted(cut);
             Assert.Equal(new[] { "Financing", "Digital Sales" }, CourseNames(cut));
         }
 
         [Fact]
-        public void Csv_export_takes_the_status_filter()
+        public async Task Csv_export_takes_the_status_filter()
         {
             Http.Answer(DataAddress + "csv", "the,csv");
             var cut = RenderLoaded();
-            HideCompleted(cut);
+            await HideCompleted(cut);
 
             cut.FindAll("button.mud-fab")[0].Click();
             var csv = ModuleCall(cut, "GenerateCsv");
@@ -96,16 +91,7 @@ namespace Fendetro.Reporter.App.Tests
         [Fact]
         public void Pdf_export_sends_the_screenshot_and_downloads_the_answer()
         {
-            Module.Setup<string>("GenerateScreenshot", _ => true).SetResult("PNG-BASE64");
-            Http.Answer(DataAddress + "pdf", new PdfRequest { PdfContent = "PDF-BASE64" });
-            var cut = RenderLoaded();
-
-            cut.FindAll("button.mud-fab")[1].Click();
-
-            var pdf = ModuleCall(cut, "GeneratePdf");
-            Assert.Equal("PNG-BASE64", (string)JObject.Parse(Http.BodiesOf(DataAddress + "pdf").Single())["ImageContent"]);
-            Assert.Equal($"MyCockpit-Autohaus Berg-Owner's Journey-Anna Tester-{DateTime.Now.ToShortDateString()}.pdf", pdf.Arguments[0]);
-            Assert.Equal("PDF-BASE64", pdf.Arguments[1]);
+            AssertPdfExport(RenderLoaded, $"MyCockpit-Autohaus Berg-Owner's Journey-Anna Tester-{DateTime.Now.ToShortDateString()}.pdf");
         }
     }
 }
