@@ -6,7 +6,6 @@ using ChartJs.Blazor;
 using ChartJs.Blazor.PieChart;
 using Fendetro.Reporter.App.Pages;
 using Fendetro.Reporter.Data.Models;
-using MudBlazor;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Fendetro.Reporter.App.Tests.TestData;
