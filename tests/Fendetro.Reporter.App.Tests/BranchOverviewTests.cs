@@ -177,6 +177,22 @@ namespace Fendetro.Reporter.App.Tests
 
             await Choose(cut, NoRows);
             Assert.Contains("No data found for branch code: D400", cut.Find("h4").TextContent);
+
+            cut.FindAll("button.mud-fab")[0].Click();
+            Assert.Empty(Http.BodiesOf(DataAddress + "csv"));
+        }
+
+        [Fact]
+        public void A_failed_branch_list_is_shown_and_the_page_goes_on()
+        {
+            Http.Answers.RemoveAll(x => x.Key.Contains("orgchart"));
+            Http.Answer(LmsAddress + "manage/v1/orgchart", HttpStatusCode.InternalServerError);
+
+            var cut = Render<BranchOverview>();
+
+            cut.WaitForAssertion(() => Assert.Contains(Http.Requests, x => x.Url.StartsWith(DataAddress + "learningplandetails")));
+            Assert.StartsWith("Failed to proceed:", Alerts.Single());
+            Assert.Empty(cut.FindComponents<MudSelectItem<Branch>>());
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace Fendetro.Reporter.App.Tests
         {
             Store("selected_branch", Berg);
             Store("selected_learning_plan", Plan);
-            Http.Answer(LmsAddress + "manage/v1/user", new ListResponse<User> { data = new ListData<User> { items = { new User { first_name = "Anna", last_name = "Tester", email = "anna@berg.test", avatar = "" } } } });
+            Http.Answer(LmsAddress + "manage/v1/user", new ListResponse<User> { data = new ListData<User> { items = { new User { username = "anna", first_name = "Anna", last_name = "Tester", email = "anna@berg.test", avatar = "" } } } });
             Http.Answer(DataAddress + "learningplancourses", new[]
             {
                 Course("Financing", "In Progress", 1, 20),
@@ -69,6 +69,19 @@ namespace Fendetro.Reporter.App.Tests
             Assert.Equal(new[] { "Handover", "Negotiation", "Financing", "Digital Sales" }, CourseNames(cut));
             await HideCompleted(cut);
             Assert.Equal(new[] { "Financing", "Digital Sales" }, CourseNames(cut));
+        }
+
+        [Fact]
+        public void A_user_not_found_leaves_the_profile_without_avatar_or_email()
+        {
+            Http.Answers.RemoveAll(x => x.Key.Contains("manage/v1/user"));
+            Http.Answer(LmsAddress + "manage/v1/user", new ListResponse<User> { data = new ListData<User> { items = { new User { username = "annabel", first_name = "Annabel", last_name = "Other", email = "annabel@berg.test" } } } });
+
+            var cut = RenderLoaded();
+
+            Assert.Empty(cut.FindAll(".mud-avatar"));
+            Assert.DoesNotContain("annabel@berg.test", cut.Markup);
+            Assert.Contains("Anna Tester", cut.Find(".mud-typography-h6").TextContent);
         }
 
         [Fact]

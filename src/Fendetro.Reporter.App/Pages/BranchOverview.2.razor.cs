@@ -94,9 +94,9 @@ namespace Fendetro.Reporter.App.Pages
 
             Branch b = await Client.GetSelectedBranchAsync();
             // Restores the branch stored on a previous visit, and otherwise falls back to the
-            // first leaf.
+            // first leaf, if there is one.
             if (b is not null) await OnBranchSelection(b);
-            else await OnBranchSelection(branchSelectionItems.FirstOrDefault());
+            else if (branchSelectionItems.Any()) await OnBranchSelection(branchSelectionItems.FirstOrDefault());
 
             await PlotActiveLearningPlans();
             await PlotExpiringLearningPlans();
@@ -352,17 +352,25 @@ namespace Fendetro.Reporter.App.Pages
             // While this is true, a spinner replaces the PDF button, so the export cannot be
             // started twice.
             _loading = true;
-            string image = await GenerateScreenshot();
-            // The screenshot is returned as text and sent to the "pdf" endpoint as ImageContent.
-            // The PdfContent that comes back is passed to the script for download.
-            result = image;
-            await GeneratePdf(result);
+            try
+            {
+                string image = await GenerateScreenshot();
+                // The screenshot is returned as text and sent to the "pdf" endpoint as
+                // ImageContent. The PdfContent that comes back is passed to the script for
+                // download.
+                result = image;
+                await GeneratePdf(result);
+            }
+            catch (Exception e)
+            {
+                await ErrorInterop.ShowError($"Failed to proceed: {e.Message}");
+            }
             _loading = false;
         }
 
         private async Task ExportCsv()
         {
-            await GenerateCsv(learningPlanCourses);
+            if (learningPlanCourses != null) await GenerateCsv(learningPlanCourses);
         }
 
         private String result;

@@ -91,6 +91,9 @@ namespace Fendetro.Reporter.App.Pages
                 allUsersLearningPlan = allUsersLearningPlan.FindAll(r => r.BranchIDs.Contains(value));
             }
             _selectedCampus = GetSelectedValue();
+            MakeDetailedList(allUsersLearningPlan);
+            SetUpPaging();
+            StateHasChanged();
         }
 
         /// <summary>
@@ -105,7 +108,7 @@ namespace Fendetro.Reporter.App.Pages
             }
             else
             {
-                return "-" + branches.Find(r => r.id == selectedValue1).code + "-";
+                return "-" + branches.Find(r => r.id == selectedValue1)?.code + "-";
             }
         }
 

@@ -259,7 +259,7 @@ namespace Fendetro.Reporter.App.Pages
                 column.AddAttribute(4, "Style", "background-color: #181818;");
                 column.AddAttribute(5, "ChildContent", (RenderFragment)(header =>
                 {
-                    if (!string.IsNullOrEmpty(_selectedUser.avatar))
+                    if (!string.IsNullOrEmpty(_selectedUser?.avatar))
                     {
                         header.OpenComponent<MudAvatar>(0);
                         header.AddAttribute(1, "ChildContent", (RenderFragment)(image =>
@@ -271,7 +271,7 @@ namespace Fendetro.Reporter.App.Pages
                         header.AddAttribute(2, "Size", Size.Large);
                         header.CloseComponent();
                     }
-                    else
+                    else if (_selectedUser != null)
                     {
                         header.OpenComponent<MudAvatar>(3);
                         header.AddAttribute(4, "Style", "background-color: rgb(255,110,20);");
@@ -290,7 +290,7 @@ namespace Fendetro.Reporter.App.Pages
                     header.OpenComponent<MudText>(11);
                     header.AddAttribute(12, "Typo", Typo.body2);
                     header.AddAttribute(13, "Style", "color:white;");
-                    header.AddAttribute(14, "ChildContent", (RenderFragment)(text => text.AddContent(0, _selectedUser.email)));
+                    header.AddAttribute(14, "ChildContent", (RenderFragment)(text => text.AddContent(0, _selectedUser?.email)));
                     header.CloseComponent();
                 }));
                 column.CloseComponent();
@@ -602,13 +602,14 @@ namespace Fendetro.Reporter.App.Pages
                 try
                 {
                     // The username is JavaScript-string-encoded because it is placed inside a JSON
-                    // filter literal. A failure is reported through ErrorInterop and leaves
-                    // _selectedUser null, so later rendering of the profile reads a null user.
-                    var result = await Client.GetManyAsync<User>("manage/v1/user?filters=[{\"username\":{\"option\":\"like\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(userName) + "\"}}]");
+                    // filter literal, then URL-encoded for the query string. A failure is reported
+                    // through ErrorInterop and leaves _selectedUser null, so the profile shows no
+                    // avatar or email.
+                    var result = await Client.GetManyAsync<User>("manage/v1/user?filters=[{\"username\":{\"option\":\"like\",\"value\":\"" + Uri.EscapeDataString(HttpUtility.JavaScriptStringEncode(userName)) + "\"}}]");
                     var users = result.data.items;
-                    // With the "like" option the lookup can match several users; the first result
-                    // is taken.
-                    _selectedUser = users.FirstOrDefault();
+                    // With the "like" option the lookup can match several users; the one whose
+                    // username is the selected one is taken.
+                    _selectedUser = users.FirstOrDefault(x => string.Equals(x.username, userName, StringComparison.OrdinalIgnoreCase));
                 }
                 catch (Exception e)
                 {
@@ -661,13 +662,20 @@ namespace Fendetro.Reporter.App.Pages
         private async Task ExportPdf()
         {
             // _loading drives the spinner shown in place of the PDF button. If the screenshot or
-            // the PDF request throws, it stays true and the button does not come back.
+            // the PDF request throws, the error is shown and the button comes back.
             _loading = true;
-            // The screenshot is taken first, then sent to the "pdf" endpoint, whose PdfContent is
-            // handed to the script for download.
-            var file = await GenerateScreenshot();
-            result = file;
-            await GeneratePdf(result);
+            try
+            {
+                // The screenshot is taken first, then sent to the "pdf" endpoint, whose
+                // PdfContent is handed to the script for download.
+                var file = await GenerateScreenshot();
+                result = file;
+                await GeneratePdf(result);
+            }
+            catch (Exception e)
+            {
+                await ErrorInterop.ShowError("Failed to proceed: " + e.Message);
+            }
             _loading = false;
         }
 
