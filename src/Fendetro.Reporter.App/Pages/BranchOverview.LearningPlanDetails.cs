@@ -29,12 +29,12 @@ namespace Fendetro.Reporter.App.Pages
         public List<int> CoursesFilter { get; set; } = new List<int>();
         public List<int> CoursePathsFilter { get; set; } = new List<int>();
         public List<int> ClassroomsFilter { get; set; } = new List<int>();
-        public List<int> LpsFilterFilter { get; set; } = new List<int>();
+        public List<int> LpsFilter { get; set; } = new List<int>();
         public List<int> WebinarFilter { get; set; } = new List<int>();
         public List<int> TypeFilter { get; set; } = new List<int>();
         public List<int> StatusFilter { get; set; } = new List<int>();
 
-        private int selectedValue1 = 0;
+        private int selectedBranchId = 0;
         private List<LearningPlanDetailModel> allUsersLearningPlan = new List<LearningPlanDetailModel>();
         private string _selectedCampus = "Campus";
         private List<LearningPlanAggregateModel> allLearningPlanAggregateModels = new List<LearningPlanAggregateModel>();
@@ -47,7 +47,7 @@ namespace Fendetro.Reporter.App.Pages
         /// Binds the search field so the table can call this with only the element.
         /// </summary>
         private bool FilterFunc(LearningPlanAggregateModel element) =>
-            FilterFunc1(element, searchString);
+            FilterFunc(element, searchString);
 
         /// <summary>
         /// True only while the search box is empty.
@@ -59,7 +59,7 @@ namespace Fendetro.Reporter.App.Pages
         /// case-sensitively, so LpTotal 3, completed 1, deadline 2 gives "3 1 2", which a search
         /// for "1 2" matches.
         /// </summary>
-        private bool FilterFunc1(LearningPlanAggregateModel element, string searchString)
+        private bool FilterFunc(LearningPlanAggregateModel element, string searchString)
         {
             if (string.IsNullOrWhiteSpace(searchString))
                 return true;
@@ -102,13 +102,13 @@ namespace Fendetro.Reporter.App.Pages
         /// </summary>
         private string GetSelectedValue()
         {
-            if (selectedValue1 == 0)
+            if (selectedBranchId == 0)
             {
                 return "Campus";
             }
             else
             {
-                return "-" + branches.Find(r => r.id == selectedValue1)?.code + "-";
+                return "-" + branches.Find(r => r.id == selectedBranchId)?.code + "-";
             }
         }
 
@@ -116,7 +116,7 @@ namespace Fendetro.Reporter.App.Pages
         /// A zero total returns 0 instead of dividing by zero. Example: 3 completed of 4 total
         /// gives 75.
         /// </summary>
-        private double GetOverallProcenteCopletionForGraph()
+        private double GetOverallCompletionPercentageForGraph()
         {
             if (allLearningPlanAggregateModels.Sum(r => r.LpTotal) == 0)
             {
@@ -171,7 +171,7 @@ namespace Fendetro.Reporter.App.Pages
             if (arguments.ContainsKey("branch_id"))
             {
 
-                selectedValue1 = int.Parse(arguments["branch_id"]);
+                selectedBranchId = int.Parse(arguments["branch_id"]);
             }
             // Sets the label for the branch taken from the query, or "Campus" when none was given.
             _selectedCampus = GetSelectedValue();

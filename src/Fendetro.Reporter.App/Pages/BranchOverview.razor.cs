@@ -301,7 +301,7 @@ namespace Fendetro.Reporter.App.Pages
             {
                 // Groups are keyed by the same upper-cased "MMM yy" text as the axis labels, so
                 // the join below matches on that string.
-                var activeLearningPlansByLevel = learningPlanCourses
+                var activeLearningPlansByMonth = learningPlanCourses
                     .Where(x => x.CurrentLearningPlanStatus != "Completed" && x.LearningPlanDueDate <= DateTime.Now.AddMonths(12))
                     .OrderBy(x => x.LearningPlanDueDate)
                     .GroupBy(x => x.LearningPlanDueDate.ToString("MMM yy").ToUpper())
@@ -325,13 +325,13 @@ namespace Fendetro.Reporter.App.Pages
                 // Joins the per-month counts onto the fixed month axis. Months with no open plan
                 // get a count of 0, so each bar lines up with its label. For example, if only two
                 // months have due plans, the other months still show as zero bars.
-                var jokedValues = targetMonthsFormatted.Select(x => new
+                var joinedValues = targetMonthsFormatted.Select(x => new
                 {
                     Key = x.Key,
-                    Count = activeLearningPlansByLevel.Any(y => y.Key == x.Key) ? activeLearningPlansByLevel.SingleOrDefault(y => y.Key == x.Key).Count : 0,
+                    Count = activeLearningPlansByMonth.Any(y => y.Key == x.Key) ? activeLearningPlansByMonth.SingleOrDefault(y => y.Key == x.Key).Count : 0,
 
                 }).ToList();
-                IDataset<int> dataset = new BarDataset<int>(jokedValues.Select(x => x.Count).ToList())
+                IDataset<int> dataset = new BarDataset<int>(joinedValues.Select(x => x.Count).ToList())
                 {
                     Label = "Number",
                     BackgroundColor = ColorUtil.FromDrawingColor(Color.FromArgb(238, 109, 1)),

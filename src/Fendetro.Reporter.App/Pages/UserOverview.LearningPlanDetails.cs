@@ -25,13 +25,13 @@ namespace Fendetro.Reporter.App.Pages
 
         private List<LearningPlanUserDetailModel> allLearningPlanCourses;
 
-        private bool FilterFunc(string element) => FilterFunc1(element, searchString);
+        private bool FilterFunc(string element) => FilterFunc(element, searchString);
 
         /// <summary>
         /// An empty or whitespace search string matches every element; otherwise the element
         /// matches on a case-insensitive substring, so "Ann" finds "ANNA".
         /// </summary>
-        private bool FilterFunc1(string element, string searchString)
+        private bool FilterFunc(string element, string searchString)
         {
             if (string.IsNullOrWhiteSpace(searchString))
                 return true;

@@ -624,11 +624,11 @@ namespace Fendetro.Reporter.App.Pages
             // fresh config and never pile up.
             _completionConfig = Fendetro.Reporter.App.Helpers.ChartHelper.GetPlainDoughnutChartConfig(Color.FromArgb(255, 187, 2));
             var colorPool = new List<Color>() { Color.LightGray, Color.FromArgb(255, 187, 2), Color.FromArgb(91, 191, 76) };
-            var _colors = new List<Color>();
+            var colors = new List<Color>();
             // Rows with status "Others" are left out of the slices, but each percentage still
             // divides by the full course count. With 10 courses, 2 of them "Others" and 4
             // "Completed", the label reads "Completed (40%)" and the shown percentages sum to 80.
-            var _courses = learningPlanCourses.Where(x => x.CurrentCourseStatus != "Others")
+            var courses = learningPlanCourses.Where(x => x.CurrentCourseStatus != "Others")
                 .Select(x => new { x.CurrentCourseStatus, x.CurrentCourseStatusOrder })
                 .GroupBy(x => new { x.CurrentCourseStatus, x.CurrentCourseStatusOrder })
                 .Select(x => new { x.Key, Count = x.Count(), Percentage = $"{x.Key.CurrentCourseStatus} ({Math.Round((double)x.Count() * 100 / learningPlanCourses.Count())}%)" })
@@ -642,18 +642,18 @@ namespace Fendetro.Reporter.App.Pages
             {
                 // Two groups sharing one order value add a single colour, leaving one slice
                 // without a colour.
-                if (_courses.Any(x => x.Key.CurrentCourseStatusOrder == i))
+                if (courses.Any(x => x.Key.CurrentCourseStatusOrder == i))
                 {
-                    _colors.Add(colorPool[i]);
+                    colors.Add(colorPool[i]);
                 }
             }
 
-            ((PieConfig)_completionConfig).Data.Datasets.Add(new PieDataset<int>(_courses.Select(x => x.Count).ToList(), true)
+            ((PieConfig)_completionConfig).Data.Datasets.Add(new PieDataset<int>(courses.Select(x => x.Count).ToList(), true)
             {
-                BackgroundColor = _colors.Select(x => ColorUtil.FromDrawingColor(x)).ToArray()
+                BackgroundColor = colors.Select(x => ColorUtil.FromDrawingColor(x)).ToArray()
             });
 
-            foreach (var course in _courses)
+            foreach (var course in courses)
             {
                 ((PieConfig)_completionConfig).Data.Labels.Add(course.Percentage);
             }
