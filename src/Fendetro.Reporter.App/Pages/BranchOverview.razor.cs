@@ -358,8 +358,7 @@ namespace Fendetro.Reporter.App.Pages
                 // The screenshot is returned as text and sent to the "pdf" endpoint as
                 // ImageContent. The PdfContent that comes back is passed to the script for
                 // download.
-                result = image;
-                await GeneratePdf(result);
+                await GeneratePdf(image);
             }
             catch (Exception e)
             {
@@ -372,8 +371,6 @@ namespace Fendetro.Reporter.App.Pages
         {
             if (learningPlanCourses != null) await GenerateCsv(learningPlanCourses);
         }
-
-        private String result;
 
         public async ValueTask<String> GenerateScreenshot()
         {
@@ -477,8 +474,7 @@ namespace Fendetro.Reporter.App.Pages
                 }
             }
 
-            String result;
-            result = await Data.PostSingleAsync<String>("csv", jsonString);
+            String result = await Data.PostSingleAsync<String>("csv", jsonString);
 
             return await module.InvokeAsync<String>("GenerateCsv", $"MyCockpit-{selectActivatedValue.title}-{DateTime.Now.ToShortDateString()}.csv", result);
         }

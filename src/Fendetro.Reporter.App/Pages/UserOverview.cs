@@ -55,7 +55,6 @@ namespace Fendetro.Reporter.App.Pages
         private bool _loading;
 
         private IJSObjectReference module;
-        private string result;
 
         private string searchString = "";
 
@@ -525,8 +524,7 @@ namespace Fendetro.Reporter.App.Pages
             {
                 // The script module is imported only after the first render. The export handlers
                 // use it and would fail on a null module if they ran earlier.
-                var _module = await JS.InvokeAsync<IJSObjectReference>("import", "./scripts/reporter.js");
-                module = _module;
+                module = await JS.InvokeAsync<IJSObjectReference>("import", "./scripts/reporter.js");
             }
         }
 
@@ -648,14 +646,14 @@ namespace Fendetro.Reporter.App.Pages
                 }
             }
 
-            ((PieConfig)_completionConfig).Data.Datasets.Add(new PieDataset<int>(courses.Select(x => x.Count).ToList(), true)
+            _completionConfig.Data.Datasets.Add(new PieDataset<int>(courses.Select(x => x.Count).ToList(), true)
             {
                 BackgroundColor = colors.Select(x => ColorUtil.FromDrawingColor(x)).ToArray()
             });
 
             foreach (var course in courses)
             {
-                ((PieConfig)_completionConfig).Data.Labels.Add(course.Percentage);
+                _completionConfig.Data.Labels.Add(course.Percentage);
             }
         }
 
@@ -669,8 +667,7 @@ namespace Fendetro.Reporter.App.Pages
                 // The screenshot is taken first, then sent to the "pdf" endpoint, whose
                 // PdfContent is handed to the script for download.
                 var file = await GenerateScreenshot();
-                result = file;
-                await GeneratePdf(result);
+                await GeneratePdf(file);
             }
             catch (Exception e)
             {
